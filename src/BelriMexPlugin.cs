@@ -269,6 +269,29 @@ namespace BelriMex
                         englishDescription)));
         }
 
+        private ConfigEntry<string> BindString(
+            string category,
+            string key,
+            string defaultValue,
+            string japaneseName,
+            string japaneseDescription,
+            string englishDescription)
+        {
+            return Config.Bind(
+                category,
+                key,
+                defaultValue,
+                new ConfigDescription(
+                    englishDescription,
+                    null,
+                    MakeAttributes(
+                        japaneseName,
+                        key,
+                        japaneseDescription,
+                        englishDescription,
+                        DrawLocalizedDropdown)));
+        }
+
         private static void DrawLocalizedBool(
             ConfigEntryBase entry)
         {
@@ -520,6 +543,209 @@ namespace BelriMex
 
             return value;
         }
+
+        private void Awake()
+        {
+            showDay = BindBool(
+                "Display",
+                "Show Day",
+                true,
+                "日数を表示",
+                "経過日数を表示します。",
+                "Shows the current day.");
+
+            showTime = BindBool(
+                "Display",
+                "Show Time",
+                true,
+                "時刻を表示",
+                "ゲーム内の時刻を表示します。",
+                "Shows the in-game time.");
+
+            showWeather = BindBool(
+                "Display",
+                "Show Weather",
+                true,
+                "天気を表示",
+                "現在の天気を表示します。",
+                "Shows the current weather.");
+
+            showForecast = BindBool(
+                "Display",
+                "Show Forecast",
+                true,
+                "天気予報を表示",
+                "次の天気と、変わるまでの時間を表示します。",
+                "Shows the next weather and the time until it changes.");
+
+            showDeaths = BindBool(
+                "Display",
+                "Show Deaths",
+                true,
+                "死亡回数を表示",
+                "死亡回数を表示します。",
+                "Shows the death count.");
+
+            use24Hour = BindBool(
+                "Display",
+                "Use 24 Hour Clock",
+                true,
+                "24時間表示",
+                "時刻を24時間表示にします。無効にするとAM/PM表示になります。",
+                "Shows the time on a 24-hour clock. When disabled, AM/PM is used.");
+
+            uiLanguage = BindString(
+                "Display",
+                "UI Language",
+                "Auto",
+                "表示言語",
+                "カレンダーの言語です。自動はゲームの言語に従います。",
+                "Language of the calendar. Auto follows the game's language.");
+
+            dayFontSize = BindDirectInt(
+                "Font",
+                "Day Font Size",
+                17,
+                "日数の文字サイズ",
+                "日数の文字サイズです（6～48）。",
+                "Font size of the day (6 to 48).");
+
+            timeFontSize = BindDirectInt(
+                "Font",
+                "Time Font Size",
+                17,
+                "時刻の文字サイズ",
+                "時刻の文字サイズです（6～48）。",
+                "Font size of the time (6 to 48).");
+
+            weatherFontSize = BindDirectInt(
+                "Font",
+                "Weather Font Size",
+                17,
+                "天気の文字サイズ",
+                "天気の文字サイズです（6～48）。",
+                "Font size of the weather (6 to 48).");
+
+            forecastFontSize = BindDirectInt(
+                "Font",
+                "Forecast Font Size",
+                17,
+                "天気予報の文字サイズ",
+                "天気予報の文字サイズです（6～48）。",
+                "Font size of the forecast (6 to 48).");
+
+            deathsFontSize = BindDirectInt(
+                "Font",
+                "Deaths Font Size",
+                17,
+                "死亡回数の文字サイズ",
+                "死亡回数の文字サイズです（6～48）。",
+                "Font size of the death count (6 to 48).");
+
+            fontColor = BindColor(
+                "Font",
+                "Font Color",
+                new Color(1f, 1f, 1f, 1f),
+                "文字色",
+                "文字の色です。",
+                "Colour of the text.");
+
+            outlineColor = BindColor(
+                "Font",
+                "Outline Color",
+                new Color(0f, 0f, 0f, 1f),
+                "縁取りの色",
+                "文字の縁取りの色です。透明にすると縁取りは描かれません。",
+                "Colour of the text outline. A transparent colour draws no outline.");
+
+            showOutline = BindBool(
+                "Font",
+                "Show Outline",
+                true,
+                "縁取りを表示",
+                "文字を縁取りします。",
+                "Draws an outline around the text.");
+
+            boldText = BindBool(
+                "Font",
+                "Bold Text",
+                false,
+                "太字",
+                "文字を太字にします。",
+                "Draws the text in bold.");
+
+            showBackground = BindBool(
+                "Background",
+                "Show Background",
+                true,
+                "背景を表示",
+                "パネルの背景を表示します。",
+                "Draws a background behind the panel.");
+
+            backgroundColor = BindColor(
+                "Background",
+                "Background Color",
+                new Color(0f, 0f, 0f, 0.5f),
+                "背景色",
+                "背景の色です。",
+                "Colour of the background.");
+
+            textLayout = BindString(
+                "Layout",
+                "Text Layout",
+                "Stacked",
+                "表示形式",
+                "各行を縦に並べるか、横一列に並べるかを選びます。",
+                "Stacks the lines or puts them on a single line.");
+
+            textAlignment = BindString(
+                "Layout",
+                "Text Alignment",
+                "Left",
+                "文字揃え",
+                "パネル内の文字の左右の揃え方です。",
+                "Horizontal alignment of the text in the panel.");
+
+            singleLineVerticalAlignment = BindString(
+                "Layout",
+                "Single Line Vertical Alignment",
+                "Top",
+                "横一列の縦揃え",
+                "横一列表示で、大きさの違う文字の上下の揃え方です。",
+                "Vertical alignment of text of different sizes on a single line.");
+
+            posX = BindFloat(
+                "Position",
+                "X",
+                0f,
+                "横位置",
+                "パネルの左端の位置です。ドラッグで変わります。",
+                "Left edge of the panel in pixels. Set by dragging.");
+
+            posY = BindFloat(
+                "Position",
+                "Y",
+                0f,
+                "縦位置",
+                "パネルの上端の位置です。ドラッグで変わります。",
+                "Top edge of the panel in pixels. Set by dragging.");
+
+            draggable = BindBool(
+                "Position",
+                "Draggable",
+                true,
+                "ドラッグで移動",
+                "パネルをマウスでドラッグして動かせるようにします。",
+                "Lets the panel be moved by dragging it with the mouse.");
+
+            // The panel's centre is kept in its own file beside the config file, as screen
+            // fractions, so that it survives a change of resolution.
+            positionFilePath = Path.Combine(Paths.ConfigPath, PluginGuid + ".position.txt");
+
+            posX.SettingChanged += OnPositionSettingChanged;
+            posY.SettingChanged += OnPositionSettingChanged;
+        }
+
         private void Update()
         {
             // Unscaled time keeps the panel refreshing while the game is paused with a time scale
@@ -570,7 +796,7 @@ namespace BelriMex
                     {
                         savedNormalizedX = 0.700f;
                         savedNormalizedY = 0.020f;
-                        SavePosition();
+                        SavePosition(false);
                         positionFileLoaded = true;
                     }
                 }
@@ -648,7 +874,11 @@ namespace BelriMex
             }
         }
 
-        private void SavePosition()
+        /// <summary>
+        /// Writes the panel's centre, measured from posX and posY, to the position file. With
+        /// measurePanel false the saved centre is written as it stands, as for the defaults.
+        /// </summary>
+        private void SavePosition(bool measurePanel = true)
         {
             try
             {
@@ -670,11 +900,14 @@ namespace BelriMex
 
                 // The position is stored as the panel's centre rather than its corner, matching
                 // how ApplyDefaultPosition reads it back.
-                float centerX = posX.Value + cachedWidth * 0.5f;
-                float centerY = posY.Value + cachedPanelHeight * 0.5f;
+                if (measurePanel)
+                {
+                    float centerX = posX.Value + cachedWidth * 0.5f;
+                    float centerY = posY.Value + cachedPanelHeight * 0.5f;
 
-                savedNormalizedX = Mathf.Clamp01(centerX / Screen.width);
-                savedNormalizedY = Mathf.Clamp01(centerY / Screen.height);
+                    savedNormalizedX = Mathf.Clamp01(centerX / Screen.width);
+                    savedNormalizedY = Mathf.Clamp01(centerY / Screen.height);
+                }
 
                 // "R" with the invariant culture writes a round-trippable number with a dot as the
                 // decimal mark. A culture using a comma would break the comma-separated "x,y"
