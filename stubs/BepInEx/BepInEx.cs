@@ -19,14 +19,11 @@ namespace BepInEx
         {
             this.GUID = GUID;
             this.Name = Name;
-            this.Version = new Version(Version);
         }
 
         public string GUID { get; }
 
         public string Name { get; }
-
-        public Version Version { get; }
     }
 
     public static class Paths
