@@ -820,7 +820,9 @@ namespace BelriMex
                 lastObservedPosX = posX.Value;
                 lastObservedPosY = posY.Value;
 
-                defaultPositionInitialized = true;
+                // Right-edge anchoring in RefreshText starts only once the panel has been placed
+                // with a measured width, not with the fallback width used before labelStyle exists.
+                defaultPositionInitialized = labelStyle != null;
             }
             finally
             {

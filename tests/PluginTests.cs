@@ -201,6 +201,10 @@ namespace BelriMex.Tests
             Assert.Equal(480f, box.x + box.width / 2f, 3);
             Assert.Equal(540f, box.y + box.height / 2f, 3);
 
+            WriteConfig("[Layout]", "Text Alignment = Right");
+            Run();
+            Assert.Equal("0.25,0.5", File.ReadAllText(PositionFile));
+
             File.WriteAllText(PositionFile, "0.25,0.5,1");
             Run();
             Assert.Equal("0.7,0.02", File.ReadAllText(PositionFile));
