@@ -1334,10 +1334,10 @@ namespace BelriMex
             return Mathf.Max(20, Mathf.CeilToInt(height));
         }
 
-        private System.Collections.Generic.List<DisplaySegment> GetAllSegments(
-            System.Collections.Generic.List<DisplayLine> lines)
+        private List<DisplaySegment> GetAllSegments(
+            List<DisplayLine> lines)
         {
-            var expanded = new System.Collections.Generic.List<DisplaySegment>();
+            var expanded = new List<DisplaySegment>();
 
             for (int i = 0; i < lines.Count; i++)
             {
@@ -1896,8 +1896,8 @@ namespace BelriMex
                     return null;
                 }
 
-                var candidates = new System.Collections.Generic.List<EnvSetup>();
-                var weights = new System.Collections.Generic.List<float>();
+                var candidates = new List<EnvSetup>();
+                var weights = new List<float>();
 
                 foreach (object item in environments)
                 {
